@@ -23,7 +23,7 @@ namespace IrnBruScrap
         private const float BottomTaper = 0.008f;
         private const float LabelHeight = 0.1136f;
         private const float TopTaper = 0.014f;
-        private const float Height = 0.1356f;        // 0.008 + 0.1136 + 0.014
+        private const float Height = BottomTaper + LabelHeight + TopTaper;
         private const int Segments = 24;
 
         internal static ManualLogSource Log;
@@ -256,7 +256,7 @@ namespace IrnBruScrap
             float topY = Height / 2;
 
             float bottomRadius = 0.0328f;
-            float rimRadius = 0.031199997f;
+            float rimRadius = Radius * 0.78f;
 
             // Each band's radius at a shared y must equal its neighbour's, and each cap must use
             // its band's end radius, or gaps open in the surface.
