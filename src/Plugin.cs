@@ -199,24 +199,24 @@ namespace IrnBruScrap
 
         private void BuildMaterials()
         {
-            Shader hdrpLit = Shader.Find("HDRP/Lit");
+            Shader shader = Shader.Find("HDRP/Lit");
             // HDRP/Lit may not be available yet, so fall back to something working now and let
             // OnSceneLoaded swap HDRP/Lit in when it shows up.
-            if (hdrpLit == null)
+            if (shader == null)
             {
                 Log.LogWarning(
                     "HDRP/Lit shader not found yet, will retry when a scene loads."
                 );
-                hdrpLit = Shader.Find("Standard");
-                if (hdrpLit == null)
+                shader = Shader.Find("Standard");
+                if (shader == null)
                 {
-                    hdrpLit = Shader.Find("Sprites/Default");
+                    shader = Shader.Find("Sprites/Default");
                 }
             }
 
-            labelMaterial = new Material(hdrpLit);
+            labelMaterial = new Material(shader);
             labelMaterial.name = "IrnBruLabel";
-            metalMaterial = new Material(hdrpLit);
+            metalMaterial = new Material(shader);
             metalMaterial.name = "IrnBruMetal";
             labelMaterial.hideFlags = HideFlags.HideAndDontSave;
             metalMaterial.hideFlags = HideFlags.HideAndDontSave;
