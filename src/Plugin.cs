@@ -33,7 +33,7 @@ namespace IrnBruScrap
 
         private void Awake()
         {
-            Log = base.Logger;
+            Log = Logger;
 
             ConfigEntry<int> rarity = Config.Bind(
                 "Spawning",
@@ -462,7 +462,7 @@ namespace IrnBruScrap
                         // 24-bit samples are little-endian. Casting the high byte to sbyte
                         // sign-extends it, so 0xFF,0xFF,0xFF gives -1, and dividing by 2^23 maps
                         // the range to [-1, 1).
-                        samples[i] = ((bytes[o] | (bytes[o + 1] << 8) | ((sbyte)bytes[o + 2] << 16))) / 8388608f;
+                        samples[i] = (bytes[o] | (bytes[o + 1] << 8) | ((sbyte)bytes[o + 2] << 16)) / 8388608f;
                         break;
                     case 32:
                         samples[i] = System.BitConverter.ToInt32(bytes, o) / 2147483648f;
