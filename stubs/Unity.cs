@@ -164,7 +164,6 @@ namespace UnityEngine
 
         public Vector3[] vertices { get; private set; } = new Vector3[0];
         public Vector3[] normals { get; private set; } = new Vector3[0];
-        public Vector2[] uv { get; private set; } = new Vector2[0];
         public Bounds bounds { get; private set; }
 
         public int subMeshCount
@@ -175,7 +174,8 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) => uv = uvs.ToArray();
+        // UVs and tangents serve only rendering.
+        public void SetUVs(int channel, List<Vector2> uvs) { }
         public void SetTriangles(List<int> inTriangles, int submesh) => triangles[submesh] = inTriangles.ToArray();
         public int[] GetTriangles(int submesh) => triangles[submesh];
 
@@ -199,7 +199,6 @@ namespace UnityEngine
             };
         }
 
-        // Tangents serve only rendering.
         public void RecalculateTangents() { }
     }
 
@@ -233,8 +232,6 @@ namespace UnityEngine
 
     public class Texture2D : Object
     {
-        private byte[] pixels;
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
@@ -259,22 +256,17 @@ namespace UnityEngine
             }
             width = image.Width;
             height = image.Height;
-            pixels = image.Data;
             return true;
         }
-
-        public byte[] GetRawTextureData() => pixels;
     }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, rect = rect };
     }
 
     public class AudioClip : Object
